@@ -382,7 +382,7 @@ namespace DrawingGenerator
 				{
 					throw new ApplicationDefinedException("DrawingGenerator.Application.DeleteWeldCalloutView error code 0x2: Failed to delete weld callout view.");
 				}
-				if (!modelDoc.DeleteNamedView(stringValue))
+				if (stringValue.Length > 20 && stringValue[^20..] == " (Weld Callout View)" && !modelDoc.DeleteNamedView(stringValue))
 				{
 					throw new ApplicationDefinedException(string.Concat("DrawingGenerator.Application.DeleteWeldCalloutView error code 0x3: Failed to delete ", stringValue, "."));
 				}
@@ -525,6 +525,7 @@ namespace DrawingGenerator
 				{
 					throw new ApplicationDefinedException("DrawingGenerator.Application.ConnectToSW error code 0x7: Failed to add menu item.");
 				}
+				App.ActiveModelDocChangeNotify += ActiveModelDocChange;
 				string subPath = "\\Drafting Extensions\\SolidWorks\\Drawing Generator\\";
 				string rootPath = string.Concat(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), subPath);
 				// The licence is created last. The menu state checks call IsConnected and return 0
