@@ -173,11 +173,12 @@ namespace DrawingGenerator.Tests
         {
             var Bracket = Body("Bracket", 0.1, 0.05, 0.002);
             PartDoc Part = Open(Bracket);
+            Part.AnnotationViews.Add(new AnnotationView { Name = "Flat-Pattern", Rotation = Rotation("*Front"), FlatPatternView = true });
             Feature Folder = AddFeature(Part, "Sheet-Metal", Bracket, Dimension(Part, "T@Sheet-Metal", "Front"), Dimension(Part, "R@Sheet-Metal", "Top"));
             Feature SheetMetal = AddFeature(Part, "Sheet-Metal1", Bracket, Dimension(Part, "W@Sheet-Metal1", "Right"));
             Folder.Faces.Clear();
             SheetMetal.Faces.Clear();
-            AddFeature(Part, "Base-Flange1", Bracket).Parents.Add(SheetMetal);
+            AddFeature(Part, "Base-Flange1", Bracket, Dimension(Part, "F@Base-Flange1", "Flat-Pattern")).Parents.Add(SheetMetal);
             Part.FeatureManager.SheetMetalFolder = new SheetMetalFolder { Feature = Folder, SheetMetals = { SheetMetal } };
             Sheet Sheet = Generate(Part).CurrentSheet;
             Assert.Equal(new[] { "*Right", "*Top", "*Front", "*Isometric" }, Sheet.Views.Skip(1).Select(View => View.OrientationName));

@@ -92,25 +92,19 @@ namespace DrawingGenerator.Tests
         }
 
         [Fact]
-        public void DeleteRemovesTheCalloutAndItsOwnView()
+        public void DeleteRemovesTheCalloutAndOnlyAViewOfItsOwn()
         {
             Part.NamedViews["Plate (Weld Callout View)"] = Turned;
-            StoreCallout(Part, Part.Bodies[0], "Plate (Weld Callout View)", "[\"Plate\",\"Tube\"]");
-            Select(Part, "SOLIDBODY", "Plate");
-            AddIn.DeleteWeldCalloutView();
-            Assert.Null(Callout);
-            Assert.Null(Part.FeatureByName("Plate (Weld Callout)"));
-            Assert.Empty(Part.NamedViews);
-        }
-
-        [Fact]
-        public void DeleteKeepsAViewThatTheUserNamed()
-        {
             Part.NamedViews["Welds"] = Turned;
-            StoreCallout(Part, Part.Bodies[0], "Welds", "[\"Plate\",\"Tube\"]");
-            Select(Part, "SOLIDBODY", "Plate");
-            AddIn.DeleteWeldCalloutView();
-            Assert.Null(Callout);
+            StoreCallout(Part, Part.Bodies[0], "Plate (Weld Callout View)", "[\"Plate\",\"Tube\"]");
+            StoreCallout(Part, Part.Bodies[1], "Welds", "[\"Tube\",\"Bar\"]");
+            foreach (string Body in new[] { "Plate", "Tube" })
+            {
+                Select(Part, "SOLIDBODY", Body);
+                AddIn.DeleteWeldCalloutView();
+            }
+            Assert.All(Part.Bodies, Body => Assert.Null(AddIn.GetAttribute(Body)));
+            Assert.Null(Part.FeatureByName("Plate (Weld Callout)"));
             Assert.Equal(new[] { "Welds" }, Part.NamedViews.Keys);
             Assert.Single(Host.Messages);
         }
