@@ -109,11 +109,11 @@ namespace SolidWorks.Interop.sldworks
         public List<View> Views = new List<View>();
 
         /// <summary>
-        /// Paper size, template, scale numerator and denominator, first angle, width and height.
+        /// Paper size, template, scale numerator and denominator, first angle.
         /// </summary>
         public object GetProperties2()
         {
-            return new double[] { (int)swDwgPaperSizes_e.swDwgPapersUserDefined, (int)swDwgTemplates_e.swDwgTemplateCustom, Scale1, Scale2, 0, 0.432, 0.279 };
+            return new double[] { (int)swDwgPaperSizes_e.swDwgPapersUserDefined, (int)swDwgTemplates_e.swDwgTemplateCustom, Scale1, Scale2, 0 };
         }
 
         public bool SetScale(double Numerator, double Denominator, bool FirstAngle, bool CheckScale)
