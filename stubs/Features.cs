@@ -309,13 +309,7 @@ namespace SolidWorks.Interop.sldworks
 
         public bool Select3(bool Append, object Data)
         {
-            SelectionMgr Selection = View.Sheet.Drawing.SelectionManager;
-            if (!Append)
-            {
-                Selection.Selected.Clear();
-            }
-            Selection.Selected.Add(this);
-            return true;
+            return View.Sheet.Drawing.SelectionManager.Select(this, Append);
         }
     }
 

@@ -195,19 +195,7 @@ namespace SolidWorks.Interop.sldworks
         {
             PartDoc Part = Document as PartDoc;
             object Item = Type == "SOLIDBODY" ? (object)Part?.Bodies.FirstOrDefault(Body => Body.Name == Name) : Part?.FeatureByName(Name);
-            if (Item == null)
-            {
-                return false;
-            }
-            if (!Append)
-            {
-                Document.SelectionManager.Selected.Clear();
-            }
-            if (!Document.SelectionManager.Selected.Contains(Item))
-            {
-                Document.SelectionManager.Selected.Add(Item);
-            }
-            return true;
+            return Item != null && Document.SelectionManager.Select(Item, Append);
         }
 
         public double[] GetNamedViewRotation(string Name)
@@ -252,6 +240,22 @@ namespace SolidWorks.Interop.sldworks
                 return (int)swSelectType_e.swSelSOLIDBODIES;
             }
             return Item is Feature Feature && Feature.Specific is BodyFolder ? (int)swSelectType_e.swSelBODYFOLDER : 0;
+        }
+
+        /// <summary>
+        /// Selects an object, added to the selection or in its place.
+        /// </summary>
+        internal bool Select(object Item, bool Append)
+        {
+            if (!Append)
+            {
+                Selected.Clear();
+            }
+            if (!Selected.Contains(Item))
+            {
+                Selected.Add(Item);
+            }
+            return true;
         }
 
         public int GetSelectedObjectCount2(int Mark)
