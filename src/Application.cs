@@ -31,7 +31,7 @@ namespace DrawingGenerator
 			{
 				// Initialize add-in registry sub-key
 				string Root = string.Format("SOFTWARE\\SolidWorks\\AddIns\\{0:b}", t.GUID);
-				RegistryKey AddIn = Registry.LocalMachine.CreateSubKey(Root);
+				using RegistryKey AddIn = Registry.LocalMachine.CreateSubKey(Root);
 
 				// Set SolidWorks.Interop.swpublished.ISwAddin.ConnectToSW to True on load (1)
 				AddIn.SetValue(null, 1);
@@ -340,12 +340,12 @@ namespace DrawingGenerator
 			// read like any other. The temporary view must be deleted on both the match path and
 			// the fallback path, or it would be left in the model.
 			Document.NameView("Weld Callout Current Rotation View");
-			double[] array = Document.Extension.GetNamedViewRotation("Weld Callout Current Rotation View");
+			double[] array = RoundToZero(Document.Extension.GetNamedViewRotation("Weld Callout Current Rotation View"));
 			GetRotationMatrices(Document);
 			foreach (KeyValuePair<string, double[]> keyValuePair in Matrices)
 			{
-				// Matching is element-by-element exact equality. Anything that differs in any
-				// entry falls through to "*Current".
+				// Both rotations are rounded to zero, then matched by element-by-element exact
+				// equality. Anything that differs in any entry falls through to "*Current".
 				if (new ReadOnlySpan<double>(keyValuePair.Value).SequenceEqual(array))
 				{
 					if (!Document.DeleteNamedView("Weld Callout Current Rotation View"))
@@ -416,6 +416,7 @@ namespace DrawingGenerator
 					if (feature.IsSuppressed2(1, configNames)[0])
 					{
 						App.SendMsgToUser2("The associated weld callout feature is suppressed. Please unsuppress it before editing the weld callout view.", (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
+						selectionManager.ResumeSelectionList2(false);
 						return;
 					}
 					string stringValue = _Attribute.GetParameter("ViewName").GetStringValue();

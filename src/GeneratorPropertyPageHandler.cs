@@ -940,7 +940,7 @@ namespace DrawingGenerator
                     // A feature built on a sheet metal feature inherits its size dimensions for
                     // this body. An empty slot falls back to the folder default in
                     // SheetMetalDimensions at the same index.
-                    foreach (Feature Feature2 in (object[])FeatureReference.GetParents())
+                    foreach (Feature Feature2 in (object[])FeatureReference.GetParents() ?? Array.Empty<object>())
                     {
                         if (DimensionViews.ContainsKey(Feature2.Name))
                         {

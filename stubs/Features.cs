@@ -44,9 +44,10 @@ namespace SolidWorks.Interop.sldworks
             return Faces.ToArray<object>();
         }
 
+        // Like the host, no parents give null, not an empty array.
         public object GetParents()
         {
-            return Parents.ToArray<object>();
+            return Parents.Count == 0 ? null : Parents.ToArray<object>();
         }
 
         public object GetFirstDisplayDimension()

@@ -125,6 +125,8 @@ namespace DrawingGenerator.Tests
         {
             Part.Orientation = Rotation("*Isometric");
             Assert.Equal("*Isometric", AddIn.GetCurrentViewName(Part));
+            Part.Orientation = new double[] { 1, 1e-12, 0, -1e-12, 1, 0, 0, 0, 1 };
+            Assert.Equal("*Front", AddIn.GetCurrentViewName(Part));
             Part.NamedViews["Welds"] = Turned;
             Part.Orientation = Turned;
             Assert.Equal("Welds", AddIn.GetCurrentViewName(Part));
