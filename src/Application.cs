@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Attribute = SolidWorks.Interop.sldworks.Attribute;
 
 namespace DrawingGenerator
 {
@@ -105,31 +106,25 @@ namespace DrawingGenerator
 		{
 			try
 			{
-				int result;
 				if ((swNotifyEntityType_e)EntityType == swNotifyEntityType_e.swNotifyFeature)
 				{
 					PartDoc partDoc = (PartDoc)App.IActiveDoc2;
 					Feature feature = partDoc.FeatureByName(ItemName);
 					if (feature.GetTypeName2() == "Attribute")
 					{
-						SolidWorks.Interop.sldworks.Attribute _Attribute = feature.GetSpecificFeature2();
-						string text = _Attribute.GetParameter("ViewName").GetStringValue();
+						Attribute attribute = feature.GetSpecificFeature2();
+						string viewName = attribute.GetParameter("ViewName").GetStringValue();
 						// The suffix " (Weld Callout View)" is exactly 20 characters, so Length >
 						// 20 also requires a non-empty name before it. The view name is captured
 						// here, before the attribute feature is gone, so AfterDelete can still
 						// find which named view to remove.
-						if (text.Length > 20 && text.Substring(text.Length - 20) == " (Weld Callout View)" && !_WeldCalloutViews.ContainsKey(ItemName))
+						if (viewName.Length > 20 && viewName.Substring(viewName.Length - 20) == " (Weld Callout View)" && !_WeldCalloutViews.ContainsKey(ItemName))
 						{
-							_WeldCalloutViews.Add(ItemName, text);
+							_WeldCalloutViews.Add(ItemName, viewName);
 						}
 					}
-					result = 0;
 				}
-				else
-				{
-					result = 0;
-				}
-				return result;
+				return 0;
 			}
 			catch (Exception x)
 			{
@@ -286,26 +281,26 @@ namespace DrawingGenerator
 			}
 		}
 
-		public SolidWorks.Interop.sldworks.Attribute GetAttribute(Body2 BodyReference)
+		public Attribute GetAttribute(Body2 BodyReference)
 		{
 			int i = 0;
-			SolidWorks.Interop.sldworks.Attribute _Attribute = BodyReference.FindAttribute(Definition, i);
+			Attribute attribute = BodyReference.FindAttribute(Definition, i);
 			// Probes attribute indices from 0 and does not stop at the first empty slot, so gaps
-			// up to index 299 are skipped. The first attribute whose GetEntityState(0) is false is
+			// up to index 299 are skipped. The first attribute whose entity is not invalid is
 			// returned. If none qualifies, the last lookup's result (null once the indices run
 			// out) is returned.
-			while (_Attribute != null || i < 300)
+			while (attribute != null || i < 300)
 			{
 				i++;
-				if (_Attribute != null && !_Attribute.GetEntityState(0))
+				if (attribute != null && !attribute.GetEntityState((int)swAssociatedEntityStates_e.swIsEntityInvalid))
 				{
-					return _Attribute;
+					return attribute;
 				}
-				_Attribute = BodyReference.FindAttribute(Definition, i);
+				attribute = BodyReference.FindAttribute(Definition, i);
 			}
 			// Null here means no usable attribute. Callers use that to decide between creating and
 			// editing a view.
-			return _Attribute;
+			return attribute;
 		}
 
 		public void GetRotationMatrices(ModelDoc2 Document)
@@ -316,9 +311,9 @@ namespace DrawingGenerator
 			{
 				// The temporary view is skipped so the current rotation cannot match itself.
 				// "*Normal To" is skipped as well.
-				if (!(modelViewNames[i] == "*Normal To") && !(modelViewNames[i] == "Weld Callout Current Rotation View"))
+				if (modelViewNames[i] != "*Normal To" && modelViewNames[i] != "Weld Callout Current Rotation View")
 				{
-					int index = Array.IndexOf<string>(StandardViewNames, modelViewNames[i]);
+					int index = Array.IndexOf(StandardViewNames, modelViewNames[i]);
 					if (index == -1)
 					{
 						Matrices.Add(new KeyValuePair<string, double[]>(modelViewNames[i], RoundToZero(Document.Extension.GetNamedViewRotation(modelViewNames[i]))));
@@ -340,13 +335,13 @@ namespace DrawingGenerator
 			// read like any other. The temporary view must be deleted on both the match path and
 			// the fallback path, or it would be left in the model.
 			Document.NameView("Weld Callout Current Rotation View");
-			double[] array = RoundToZero(Document.Extension.GetNamedViewRotation("Weld Callout Current Rotation View"));
+			double[] currentRotation = RoundToZero(Document.Extension.GetNamedViewRotation("Weld Callout Current Rotation View"));
 			GetRotationMatrices(Document);
 			foreach (KeyValuePair<string, double[]> keyValuePair in Matrices)
 			{
 				// Both rotations are rounded to zero, then matched by element-by-element exact
 				// equality. Anything that differs in any entry falls through to "*Current".
-				if (new ReadOnlySpan<double>(keyValuePair.Value).SequenceEqual(array))
+				if (new ReadOnlySpan<double>(keyValuePair.Value).SequenceEqual(currentRotation))
 				{
 					if (!Document.DeleteNamedView("Weld Callout Current Rotation View"))
 					{
@@ -370,21 +365,21 @@ namespace DrawingGenerator
 				SelectionMgr selectionManager = modelDoc.SelectionManager;
 				// A null attribute here throws when its parameter is read and ends in the catch
 				// below.
-				SolidWorks.Interop.sldworks.Attribute _Attribute = GetAttribute(selectionManager.GetSelectedObject6(1, -1));
+				Attribute attribute = GetAttribute(selectionManager.GetSelectedObject6(1, -1));
 				// The view name is read before the attribute is deleted, because afterwards it can
 				// no longer be read.
-				string stringValue = _Attribute.GetParameter("ViewName").GetStringValue();
-				if (_Attribute.GetEntityState(0))
+				string viewName = attribute.GetParameter("ViewName").GetStringValue();
+				if (attribute.GetEntityState((int)swAssociatedEntityStates_e.swIsEntityInvalid))
 				{
 					throw new ApplicationDefinedException("DrawingGenerator.Application.DeleteWeldCalloutView error code 0x1: Entity is invalid.");
 				}
-				if (!_Attribute.Delete(true))
+				if (!attribute.Delete(true))
 				{
 					throw new ApplicationDefinedException("DrawingGenerator.Application.DeleteWeldCalloutView error code 0x2: Failed to delete weld callout view.");
 				}
-				if (stringValue.Length > 20 && stringValue[^20..] == " (Weld Callout View)" && !modelDoc.DeleteNamedView(stringValue))
+				if (viewName.Length > 20 && viewName[^20..] == " (Weld Callout View)" && !modelDoc.DeleteNamedView(viewName))
 				{
-					throw new ApplicationDefinedException(string.Concat("DrawingGenerator.Application.DeleteWeldCalloutView error code 0x3: Failed to delete ", stringValue, "."));
+					throw new ApplicationDefinedException(string.Concat("DrawingGenerator.Application.DeleteWeldCalloutView error code 0x3: Failed to delete ", viewName, "."));
 				}
 			}
 			catch (Exception x)
@@ -401,38 +396,38 @@ namespace DrawingGenerator
 				ModelDocExtension modelDocExtension = modelDoc.Extension;
 				SelectionMgr selectionManager = modelDoc.SelectionManager;
 				Body2 body = selectionManager.GetSelectedObject6(1, -1);
-				SolidWorks.Interop.sldworks.Attribute _Attribute = GetAttribute(body);
+				Attribute attribute = GetAttribute(body);
 				// Selection list handling is suspended before the stored bodies are reselected.
 				selectionManager.SuspendSelectionList();
-				if (_Attribute != null)
+				if (attribute != null)
 				{
-					if (_Attribute.GetEntityState(0))
+					if (attribute.GetEntityState((int)swAssociatedEntityStates_e.swIsEntityInvalid))
 					{
 						throw new ApplicationDefinedException("DrawingGenerator.Application.SetWeldCalloutView error code 0x1: Entity is invalid.");
 					}
-					Feature feature = ((PartDoc)modelDoc).FeatureByName(_Attribute.GetName());
+					Feature feature = ((PartDoc)modelDoc).FeatureByName(attribute.GetName());
 					string[] configNames = new string[] { modelDoc.ConfigurationManager.ActiveConfiguration.Name };
 					// Suppression is checked only for the active configuration.
-					if (feature.IsSuppressed2(1, configNames)[0])
+					if (feature.IsSuppressed2((int)swInConfigurationOpts_e.swThisConfiguration, configNames)[0])
 					{
 						App.SendMsgToUser2("The associated weld callout feature is suppressed. Please unsuppress it before editing the weld callout view.", (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
 						selectionManager.ResumeSelectionList2(false);
 						return;
 					}
-					string stringValue = _Attribute.GetParameter("ViewName").GetStringValue();
-					string stringValue2 = _Attribute.GetParameter("Bodies").GetStringValue();
+					string viewName = attribute.GetParameter("ViewName").GetStringValue();
+					string bodies = attribute.GetParameter("Bodies").GetStringValue();
 					// "Bodies" holds a JSON array of body names. Each name is selected with append
 					// set to true so all of them stay selected together.
-					foreach (string text in JsonSerializer.Deserialize<string[]>(stringValue2, (JsonSerializerOptions)null))
+					foreach (string bodyName in JsonSerializer.Deserialize<string[]>(bodies))
 					{
-						if (!modelDocExtension.SelectByID2(text, "SOLIDBODY", 0.0, 0.0, 0.0, true, 0, null, 0))
+						if (!modelDocExtension.SelectByID2(bodyName, "SOLIDBODY", 0.0, 0.0, 0.0, true, 0, null, 0))
 						{
-							throw new ApplicationDefinedException(string.Concat("DrawingGenerator.Application.SetWeldCalloutView error code 0x2: Failed to select ", text, "."));
+							throw new ApplicationDefinedException(string.Concat("DrawingGenerator.Application.SetWeldCalloutView error code 0x2: Failed to select ", bodyName, "."));
 						}
 					}
 					// The saved orientation is restored so the page opens showing the existing
 					// callout view.
-					modelDoc.ShowNamedView2(stringValue, -1);
+					modelDoc.ShowNamedView2(viewName, -1);
 				}
 				else if (!modelDocExtension.SelectByID2(body.Name, "SOLIDBODY", 0.0, 0.0, 0.0, false, 0, null, 0))
 				{
@@ -451,10 +446,8 @@ namespace DrawingGenerator
 				CalloutUI.SetTitleBitmap2(string.Concat(rootPath, "SelectBodies.bmp"));
 				CalloutUI.SetMessage3("Select two or more bodies to include in the weld callout view. The initially selected body must be included in the weld callout view.", (int)swPropertyManagerPageMessageVisibility.swMessageBoxVisible, (int)swPropertyManagerPageMessageExpanded.swMessageBoxExpand, string.Empty);
 				PropertyManagerPageGroup propertyManagerPageGroup = (PropertyManagerPageGroup)CalloutUI.AddGroupBox(ScopeResourceID, "Scope", (int)(swAddGroupBoxOptions_e.swGroupBoxOptions_Expanded | swAddGroupBoxOptions_e.swGroupBoxOptions_Visible));
-				PropertyManagerPageControl propertyManagerPageControl = (PropertyManagerPageControl)propertyManagerPageGroup.AddControl2(CalloutBodiesResourceID, (short)swPropertyManagerPageControlType_e.swControlType_Selectionbox, string.Empty, (short)swPropertyManagerPageControlLeftAlign_e.swControlAlign_LeftEdge, (int)(swAddControlOptions_e.swControlOptions_Enabled | swAddControlOptions_e.swControlOptions_Visible), string.Empty);
-				CalloutBodiesControl = (PropertyManagerPageSelectionbox)propertyManagerPageControl;
-				int[] selectionFilters = new int[] { (int)swSelectType_e.swSelSOLIDBODIES };
-				CalloutBodiesControl.SetSelectionFilters(selectionFilters);
+				CalloutBodiesControl = (PropertyManagerPageSelectionbox)propertyManagerPageGroup.AddControl2(CalloutBodiesResourceID, (short)swPropertyManagerPageControlType_e.swControlType_Selectionbox, string.Empty, (short)swPropertyManagerPageControlLeftAlign_e.swControlAlign_LeftEdge, (int)(swAddControlOptions_e.swControlOptions_Enabled | swAddControlOptions_e.swControlOptions_Visible), string.Empty);
+				CalloutBodiesControl.SetSelectionFilters(new int[] { (int)swSelectType_e.swSelSOLIDBODIES });
 				// Several distinct bodies may be picked, but each only once.
 				CalloutBodiesControl.SingleEntityOnly = false;
 				CalloutBodiesControl.AllowMultipleSelectOfSameEntity = false;
@@ -615,7 +608,7 @@ namespace DrawingGenerator
 		public int ScopeResourceID = 128433623;
 		public int CalloutBodiesResourceID = 89157234;
 		public PropertyManagerPageSelectionbox CalloutBodiesControl;
-		public SolidWorks.Interop.sldworks.AttributeDef Definition;
+		public AttributeDef Definition;
 		public List<KeyValuePair<string, double[]>> Matrices;
 		public static string[] StandardViewNames = new string[]
 		{
