@@ -33,8 +33,8 @@ namespace DrawingGenerator
             {
                 ModelDoc2 Target = AddIn.App.IActiveDoc2;
                 SelectionMgr Selection = (SelectionMgr)Target.SelectionManager;
-                int AcceptReason = 6;
-                int OkayReason = 1;
+                int AcceptReason = (int)swPropertyManagerPageCloseReasons_e.swPropertyManagerPageClose_Apply;
+                int OkayReason = (int)swPropertyManagerPageCloseReasons_e.swPropertyManagerPageClose_Okay;
                 // Any close other than accept or okay throws the selection away. It also clears
                 // CalloutUI so the page is not reused, and resumes the suspended selection list.
                 if (CloseReason != AcceptReason && CloseReason != OkayReason)
@@ -128,7 +128,7 @@ namespace DrawingGenerator
             {
                 // The exception is shown to the user and not rethrown, so nothing propagates out
                 // of this callback.
-                DraftingExtensions.Utility.DisplayMessage(AddIn.App, e, $"DrawingGenerator.CalloutPropertyPageHandler.AfterClose error code 0x6");
+                Utility.DisplayMessage(AddIn.App, e, "DrawingGenerator.CalloutPropertyPageHandler.AfterClose error code 0x6");
             }
         }
 
@@ -138,8 +138,8 @@ namespace DrawingGenerator
         /// </summary>
         public void OnClose(int Reason)
         {
-            int AcceptReason = 6;
-            int OkayReason = 1;
+            int AcceptReason = (int)swPropertyManagerPageCloseReasons_e.swPropertyManagerPageClose_Apply;
+            int OkayReason = (int)swPropertyManagerPageCloseReasons_e.swPropertyManagerPageClose_Okay;
             // Stored first, including for cancel-type reasons, so AfterClose can tell whether to
             // apply or discard the page.
             CloseReason = Reason;
