@@ -373,7 +373,7 @@ namespace DrawingGenerator
                 {
                     Note NoteReference = (Note)Notes[i];
                     // NewProperties must have at least 3 entries: [0] part number, [1] title, [2]
-                    // material. This matches the Properities arrays built per cut list in
+                    // material. This matches the Properties arrays built per cut list in
                     // AfterClose.
                     NoteReference.PropertyLinkedText = NoteReference.PropertyLinkedText.Replace("$PRPSHEET:\"Part Number\"", NewProperties[0]);
                 }
@@ -578,7 +578,7 @@ namespace DrawingGenerator
                 throw new ApplicationDefinedException("DrawingGenerator.GeneratorPropertyPageHandler.GetBoundaries error code 0x1: Failed to resolve custom property.");
             }
             _DrawingXMin = Convert.ToDouble(ResolvedValueOut);
-            if (PropertyManager.Get6("DrawingYMin", false, out ValueOut, out ResolvedValueOut, out LinkWasResolved, out WasResolved) != (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
+            if (PropertyManager.Get6("DrawingYMin", false, out ValueOut, out ResolvedValueOut, out WasResolved, out LinkWasResolved) != (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
             {
                 throw new ApplicationDefinedException("DrawingGenerator.GeneratorPropertyPageHandler.GetBoundaries error code 0x2: Failed to resolve custom property.");
             }
@@ -588,7 +588,7 @@ namespace DrawingGenerator
                 throw new ApplicationDefinedException("DrawingGenerator.GeneratorPropertyPageHandler.GetBoundaries error code 0x3: Failed to resolve custom property.");
             }
             _DrawingXMax = Convert.ToDouble(ResolvedValueOut);
-            if (PropertyManager.Get6("DrawingYMax", false, out ValueOut, out ResolvedValueOut, out LinkWasResolved, out WasResolved) != (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
+            if (PropertyManager.Get6("DrawingYMax", false, out ValueOut, out ResolvedValueOut, out WasResolved, out LinkWasResolved) != (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
             {
                 throw new ApplicationDefinedException("DrawingGenerator.GeneratorPropertyPageHandler.GetBoundaries error code 0x4: Failed to resolve custom property.");
             }
@@ -813,11 +813,11 @@ namespace DrawingGenerator
                 var DimensionNames = new Dictionary<string, List<string>>();
                 var AdditionalViewOrientationNames = new Dictionary<string, List<string>>();
                 var AdditionalDimensionNames = new Dictionary<string, List<string>>();
-                var Dimensions = new Dictionary<string, string>();
-                var AdditionalDimensions = new Dictionary<string, string>();
+                var DimensionViews = new Dictionary<string, string>();
+                var AdditionalDimensionViews = new Dictionary<string, string>();
                 // Maps a sheet metal feature name to its [non-radial, radial] dimension names from
                 // GetSheetMetalDimensions.
-                var DimensionViews = new Dictionary<string, string[]>();
+                var SheetMetalFeatureDimensions = new Dictionary<string, string[]>();
                 object[] AnnotationViewArray = (object[])Document.Extension.AnnotationViews;
                 string[] SheetMetalDimensions = null;
                 if (AnnotationViewArray == null)
@@ -864,16 +864,16 @@ namespace DrawingGenerator
                     Feature FolderFeature = Folder.GetFeature();
                     // The folder's own dimensions act as defaults for any sheet metal feature that
                     // lacks one of the two kinds.
-                    SheetMetalDimensions = GetSheetMetalDimensions(FolderFeature, AnnotationViews, Dimensions);
+                    SheetMetalDimensions = GetSheetMetalDimensions(FolderFeature, AnnotationViews, DimensionViews);
 
                     //Get sheet metal dimensions.
                     foreach (Feature SheetMetalReference in (object[])Folder.GetSheetMetals())
                     {
-                        string[] Dimensions2 = GetSheetMetalDimensions(SheetMetalReference, AnnotationViews, Dimensions);
+                        string[] FeatureDimensions = GetSheetMetalDimensions(SheetMetalReference, AnnotationViews, DimensionViews);
                         // The first entry for a sheet metal feature name wins.
-                        if (!DimensionViews.ContainsKey(SheetMetalReference.Name))
+                        if (!SheetMetalFeatureDimensions.ContainsKey(SheetMetalReference.Name))
                         {
-                            DimensionViews.Add(SheetMetalReference.Name, Dimensions2);
+                            SheetMetalFeatureDimensions.Add(SheetMetalReference.Name, FeatureDimensions);
                         }
                     }
                 }
@@ -929,37 +929,37 @@ namespace DrawingGenerator
                         //Add names.
                         if (!string.IsNullOrEmpty(GetConnectedBodyName(DimensionReference, Body.Name)))
                         {
-                            AddNames(Body.Name, AnnotationViews[FeatureName], Dimension.FullName, AdditionalViewOrientationNames, AdditionalDimensionNames, AdditionalDimensions);
+                            AddNames(Body.Name, AnnotationViews[FeatureName], Dimension.FullName, AdditionalViewOrientationNames, AdditionalDimensionNames, AdditionalDimensionViews);
                         }
                         else
                         {
-                            AddNames(Body.Name, AnnotationViews[FeatureName], Dimension.FullName, ViewOrientationNames,  DimensionNames, Dimensions);
+                            AddNames(Body.Name, AnnotationViews[FeatureName], Dimension.FullName, ViewOrientationNames,  DimensionNames, DimensionViews);
                         }
                         DimensionReference = (DisplayDimension)FeatureReference.GetNextDisplayDimension(DimensionReference);
                     }
                     // A feature built on a sheet metal feature inherits its size dimensions for
                     // this body. An empty slot falls back to the folder default in
                     // SheetMetalDimensions at the same index.
-                    foreach (Feature Feature2 in (object[])FeatureReference.GetParents() ?? Array.Empty<object>())
+                    foreach (Feature ParentFeature in (object[])FeatureReference.GetParents() ?? Array.Empty<object>())
                     {
-                        if (DimensionViews.ContainsKey(Feature2.Name))
+                        if (SheetMetalFeatureDimensions.ContainsKey(ParentFeature.Name))
                         {
-                            string[] SheetDimensions = DimensionViews[Feature2.Name];
+                            string[] SheetDimensions = SheetMetalFeatureDimensions[ParentFeature.Name];
                             for (int i = 0; i < SheetDimensions.Length; i++)
                             {
                                 if (string.IsNullOrEmpty(SheetDimensions[i]))
                                 {
                                     if (!string.IsNullOrEmpty(SheetMetalDimensions[i]))
                                     {
-                                        // The orientation comes from Dimensions, which
+                                        // The orientation comes from DimensionViews, which
                                         // GetSheetMetalDimensions filled, so the folder default
                                         // must have been recorded there.
-                                        AddNames(Body.Name, Dimensions[SheetMetalDimensions[i]], SheetMetalDimensions[i], ViewOrientationNames, DimensionNames, Dimensions);
+                                        AddNames(Body.Name, DimensionViews[SheetMetalDimensions[i]], SheetMetalDimensions[i], ViewOrientationNames, DimensionNames, DimensionViews);
                                     }
                                 }
                                 else
                                 {
-                                    AddNames(Body.Name, Dimensions[SheetDimensions[i]], SheetDimensions[i], ViewOrientationNames, DimensionNames, Dimensions);
+                                    AddNames(Body.Name, DimensionViews[SheetDimensions[i]], SheetDimensions[i], ViewOrientationNames, DimensionNames, DimensionViews);
                                 }
                             }
                         }
@@ -974,76 +974,74 @@ namespace DrawingGenerator
                 // -----------------------------
 
                 //Declarations.
-                var CutListProperties = new List<Attribute>();
-                // Bodies, PropertyArrays and Names gain one entry per cut list folder, at the same
+                var CalloutAttributes = new List<Attribute>();
+                // Bodies, PropertyArrays and CutListBodyNames gain one entry per cut list folder, at the same
                 // index. The per-body loop below relies on that alignment.
                 var Bodies = new List<DispatchWrapper[]>();
                 var PropertyArrays = new List<string[]>();
-                var BodyNames = new List<string>();
-                // BodyNames and CutListProperties grow together, one entry per attributed body
+                var CalloutBodyNames = new List<string>();
+                // CalloutBodyNames and CalloutAttributes grow together, one entry per attributed body
                 // whose feature is not suppressed. ViewBodies is built from them in the same
                 // order.
-                var Names = new List<string>();
-                var BodyBodies = new Dictionary<string, Body2>();
+                var CutListBodyNames = new List<string>();
+                var BodiesByName = new Dictionary<string, Body2>();
 
                 //Iterate over cut lists.
-                Feature Folder2 = (Feature)Configuration.GetFirstSubFeature();
-                while (Folder2 != null)
+                Feature SubFeature = (Feature)Configuration.GetFirstSubFeature();
+                while (SubFeature != null)
                 {
 
                     //Look for properties.
-                    if (Folder2.GetTypeName2() == "CutListFolder")
+                    if (SubFeature.GetTypeName2() == "CutListFolder")
                     {
 
                         //Declarations.
-                        string[] Properities = new string[3];
+                        string[] Properties = new string[3];
                         // Added before it is filled, so a folder without a property manager still
                         // holds its index with all three values null.
-                        PropertyArrays.Add(Properities);
+                        PropertyArrays.Add(Properties);
 
                         //Get properties.
-                        CustomPropertyManager PropertyManager = Folder2.CustomPropertyManager;
+                        CustomPropertyManager PropertyManager = SubFeature.CustomPropertyManager;
                         if (PropertyManager != null)
                         {
 
                             //Get part number.
-                            string Value2;
+                            string Value;
                             string ResolvedValue;
                             bool WasResolved;
                             bool LinkResolved;
                             if (!string.IsNullOrEmpty(AddIn.PartNumberProperty))
                             {
-                                if (PropertyManager.Get6(AddIn.PartNumberProperty, false, out Value2, out ResolvedValue, out WasResolved, out LinkResolved) == (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
+                                if (PropertyManager.Get6(AddIn.PartNumberProperty, false, out Value, out ResolvedValue, out WasResolved, out LinkResolved) == (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
                                 {
                                     // Only resolved values are used. Otherwise the slot stays null
                                     // and the template placeholder remains.
-                                    Properities[0] = ResolvedValue;
+                                    Properties[0] = ResolvedValue;
                                 }
                             }
 
                             //Get title.
-                            string ResolvedValue2;
                             if (!string.IsNullOrEmpty(AddIn.TitleProperty))
                             {
-                                if (PropertyManager.Get6(AddIn.TitleProperty, false, out Value2, out ResolvedValue2, out LinkResolved, out WasResolved) == (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
+                                if (PropertyManager.Get6(AddIn.TitleProperty, false, out Value, out ResolvedValue, out WasResolved, out LinkResolved) == (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
                                 {
-                                    Properities[1] = ResolvedValue2;
+                                    Properties[1] = ResolvedValue;
                                 }
                             }
 
                             //Get material.
-                            string ResolvedValue3;
                             if (!string.IsNullOrEmpty(AddIn.MaterialProperty))
                             {
-                                if (PropertyManager.Get6(AddIn.MaterialProperty, false, out Value2, out ResolvedValue3, out WasResolved, out LinkResolved) == (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
+                                if (PropertyManager.Get6(AddIn.MaterialProperty, false, out Value, out ResolvedValue, out WasResolved, out LinkResolved) == (int)swCustomInfoGetResult_e.swCustomInfoGetResult_ResolvedValue)
                                 {
-                                    Properities[2] = ResolvedValue3;
+                                    Properties[2] = ResolvedValue;
                                 }
                             }
                         }
 
                         //Get bodies.
-                        BodyFolder BodyFolder = (BodyFolder)Folder2.GetSpecificFeature2();
+                        BodyFolder BodyFolder = (BodyFolder)SubFeature.GetSpecificFeature2();
                         object[] BodyArray = (object[])BodyFolder.GetBodies();
                         Body2 BodyReference;
                         foreach (object BodyObject in BodyArray)
@@ -1060,18 +1058,18 @@ namespace DrawingGenerator
                                 // configuration get extra sheets.
                                 if (((bool[])AttributeFeature.IsSuppressed2((int)swInConfigurationOptions_e.swThisConfiguration, ConfigurationNames))[0] == false)
                                 {
-                                    BodyNames.Add(BodyReference.Name);
-                                    CutListProperties.Add(Attribute);
+                                    CalloutBodyNames.Add(BodyReference.Name);
+                                    CalloutAttributes.Add(Attribute);
                                 }
                             }
                             // Body names must be unique across cut lists, because Add throws on a
                             // repeat.
-                            BodyBodies.Add(BodyReference.Name, BodyReference);
+                            BodiesByName.Add(BodyReference.Name, BodyReference);
                         }
 
                         //Store good body.
                         BodyReference = (Body2)BodyArray[0];
-                        Names.Add(BodyReference.Name);
+                        CutListBodyNames.Add(BodyReference.Name);
                         {
                             var BodyWrapper = new DispatchWrapper[1];
                             BodyWrapper[0] = new DispatchWrapper(BodyReference);
@@ -1080,29 +1078,29 @@ namespace DrawingGenerator
                     }
 
                     //Go to next sub feature.
-                    Folder2 = (Feature)Folder2.GetNextSubFeature();
+                    SubFeature = (Feature)SubFeature.GetNextSubFeature();
                 }
 
                 //Iterate over ignored bodies.
                 var ViewBodies = new List<KeyValuePair<string, DispatchWrapper[]>>();
-                foreach (Attribute CutListProperty in CutListProperties)
+                foreach (Attribute CalloutAttribute in CalloutAttributes)
                 {
 
                     //Get bodies and view name parameters.
-                    string Bodies2 = ((Parameter)CutListProperty.GetParameter("ViewName")).GetStringValue();
+                    string CalloutViewName = ((Parameter)CalloutAttribute.GetParameter("ViewName")).GetStringValue();
                     // The Bodies parameter is a JSON string array of body names. Each name must
-                    // exist in BodyBodies or the indexer throws.
-                    string[] BodyNamesArray = JsonSerializer.Deserialize<string[]>(((Parameter)CutListProperty.GetParameter("Bodies")).GetStringValue());
+                    // exist in BodiesByName or the indexer throws.
+                    string[] BodyNamesArray = JsonSerializer.Deserialize<string[]>(((Parameter)CalloutAttribute.GetParameter("Bodies")).GetStringValue());
 
                     //Store bodies.
-                    DispatchWrapper[] Bodies3 = new DispatchWrapper[BodyNamesArray.Length];
+                    DispatchWrapper[] CalloutBodies = new DispatchWrapper[BodyNamesArray.Length];
                     for (int j = 0; j < BodyNamesArray.Length; j++)
                     {
-                        Bodies3[j] = new DispatchWrapper(BodyBodies[BodyNamesArray[j]]);
+                        CalloutBodies[j] = new DispatchWrapper(BodiesByName[BodyNamesArray[j]]);
                     }
 
                     //Store the view orientation and bodies.
-                    ViewBodies.Add(new KeyValuePair<string, DispatchWrapper[]>(Bodies2, Bodies3));
+                    ViewBodies.Add(new KeyValuePair<string, DispatchWrapper[]>(CalloutViewName, CalloutBodies));
                 }
 
                 //Get bounding box.
@@ -1227,7 +1225,7 @@ namespace DrawingGenerator
                         }
 
                         //Store view name.
-                        string BodyName = BodyNames[i];
+                        string BodyName = CalloutBodyNames[i];
                         // Each attributed body sheet always has its attribute's view, an isometric
                         // view and a front view, plus a left view whenever a back view is present.
                         if (!AdditionalViewOrientationNames.ContainsKey(BodyName))
@@ -1298,7 +1296,7 @@ namespace DrawingGenerator
                         // appear on these sheets.
                         FormatViews(
                             Document,
-                            AdditionalDimensions,
+                            AdditionalDimensionViews,
                             Views,
                             AdditionalViewOrientationNames[BodyName],
                             AdditionalDimensionNames.ContainsKey(BodyName) ? AdditionalDimensionNames[BodyName] : null);
@@ -1327,7 +1325,7 @@ namespace DrawingGenerator
                 {
 
                     //Declarations
-                    View View;
+                    View SheetView;
                     // A single-body part reuses the template's first sheet. Otherwise every cut
                     // list body gets a new sheet after the weldment sheets.
                     if (Bodies.Count > 1)
@@ -1347,13 +1345,13 @@ namespace DrawingGenerator
                     }
 
                     //Populate proeprties.
-                    View = (View)DrawingDocument.GetFirstView();
+                    SheetView = (View)DrawingDocument.GetFirstView();
                     // The first view returned is the sheet itself, whose notes hold the title
                     // block placeholders.
-                    ReplaceOccurrences(View, PropertyArrays[i]);
+                    ReplaceOccurrences(SheetView, PropertyArrays[i]);
 
                     //Store view name.
-                    string BodyName = Names[i];
+                    string BodyName = CutListBodyNames[i];
                     if (!ViewOrientationNames.ContainsKey(BodyName))
                     {
                         ViewOrientationNames.Add(BodyName, new List<string>() { "*Front" });
@@ -1381,20 +1379,20 @@ namespace DrawingGenerator
                     ViewOrientationNames[BodyName].Add("*Isometric");
 
                     //Create views.
-                    foreach (string View2 in ViewOrientationNames[BodyName])
+                    foreach (string ViewName in ViewOrientationNames[BodyName])
                     {
                         //Insert view.
-                        View View3 = DrawingDocument.CreateDrawViewFromModelView3(ModelPath, View2, Distance, Distance, 0);
+                        View ViewReference = DrawingDocument.CreateDrawViewFromModelView3(ModelPath, ViewName, Distance, Distance, 0);
                         // Limits the view to the representative body of this cut list.
-                        View3.Bodies = Bodies[i];
+                        ViewReference.Bodies = Bodies[i];
 
                         //Store ViewReference.
-                        Views.Add(View3);
+                        Views.Add(ViewReference);
 
                         //Adjust display.
-                        if (View2 == "*Isometric")
+                        if (ViewName == "*Isometric")
                         {
-                            DisplayState = View3.SetDisplayMode4(false,
+                            DisplayState = ViewReference.SetDisplayMode4(false,
                                 AddIn.IsometricViews ? (int)swDisplayMode_e.swSHADED : (int)swDisplayMode_e.swHIDDEN,
                                 !AddIn.UsePrecisionQuality,
                                 AddIn.ShowEdges,
@@ -1402,7 +1400,7 @@ namespace DrawingGenerator
                         }
                         else
                         {
-                            DisplayState = View3.SetDisplayMode4(false,
+                            DisplayState = ViewReference.SetDisplayMode4(false,
                                 AddIn.NonIsometricViews ? (int)swDisplayMode_e.swSHADED : (int)swDisplayMode_e.swHIDDEN,
                                 !AddIn.UsePrecisionQuality,
                                 AddIn.ShowEdges,
@@ -1410,7 +1408,7 @@ namespace DrawingGenerator
                         }
                         if (!DisplayState)
                         {
-                            throw new ApplicationDefinedException("DrawingGenerator.GeneratorPropertyPageHandler.AfterClose error code 0xF: Failed to set " + View3.GetName2() + " display mode.");
+                            throw new ApplicationDefinedException("DrawingGenerator.GeneratorPropertyPageHandler.AfterClose error code 0xF: Failed to set " + ViewReference.GetName2() + " display mode.");
                         }
                     }
 
@@ -1418,7 +1416,7 @@ namespace DrawingGenerator
                     SetScale(DrawingDocument, Views);
                     FormatViews(
                         Document,
-                        Dimensions,
+                        DimensionViews,
                         Views,
                         ViewOrientationNames[BodyName],
                         DimensionNames.ContainsKey(BodyName) ? DimensionNames[BodyName] : null);
