@@ -1056,7 +1056,7 @@ namespace DrawingGenerator
                                 string[] ConfigurationNames = new string[] { Document.ConfigurationManager.ActiveConfiguration.Name };
                                 // Only bodies whose attribute feature is active in the current
                                 // configuration get extra sheets.
-                                if (((bool[])AttributeFeature.IsSuppressed2((int)swInConfigurationOptions_e.swThisConfiguration, ConfigurationNames))[0] == false)
+                                if (((bool[])AttributeFeature.IsSuppressed2((int)swInConfigurationOpts_e.swThisConfiguration, ConfigurationNames))[0] == false)
                                 {
                                     CalloutBodyNames.Add(BodyReference.Name);
                                     CalloutAttributes.Add(Attribute);

@@ -30,8 +30,6 @@ namespace SolidWorks.Interop.swconst
 
     public enum swImportModelItemsSource_e { swImportModelItemsFromEntireModel = 0 }
 
-    public enum swInConfigurationOptions_e { swThisConfiguration = 1 }
-
     public enum swInConfigurationOpts_e { swThisConfiguration = 1 }
 
     public enum swInsertAnnotation_e { swInsertDimensionsMarkedForDrawing = 8 }
