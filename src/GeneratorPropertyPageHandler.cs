@@ -793,7 +793,7 @@ namespace DrawingGenerator
                 }
 
                 //Resolve document.
-                ModelDoc2 Document = AddIn.App.IActiveDoc2 as ModelDoc2;
+                ModelDoc2 Document = AddIn.App.IActiveDoc2;
                 // The drawing is built from ModelPath, so the active document must be that same
                 // part.
                 if (Document.GetPathName() != ModelPath)
